@@ -1,6 +1,5 @@
 using System;
 using Sce.PlayStation.Core;
-using Sce.PlayStation.Core.Environment;
 using Sce.PlayStation.Core.Audio;
 
 using System.IO;

@@ -81,7 +81,7 @@ namespace iGraphics
 		/// </summary>
 		public void Dispose()
 		{
-			//なにもしない。
+			this.Dispose(true);
 		}
 		
 		/// <summary>
@@ -181,7 +181,7 @@ namespace iGraphics
 						sub = text.Substring(b + kBeginTokn[i].Length, (e - (b + kBeginTokn[i].Length)));
 						// The removed span runs from the begin token through the end token. For
 						// "ab$x<12>c", b=2 and e=7, so sub is "12" and the result is "abc".
-						text = text.Remove(b, (e - b + 1));
+						text = text.Remove(b, (e - b + kEndTokn[i].Length));
 						switch (i)
 						{
 						case (int)TScriptType.kOffsetX:
