@@ -233,6 +233,7 @@ namespace tests
 			sound.Pause(0);
 			sound.Pause(1);
 			sound.Restart(0);
+			Assert.Equal(SoundStatus.Stopped, Field<SoundPlayer>(sound, "player").Status);
 			Thread.Sleep(200);
 			Assert.Equal(Sound.kNone, sound.CheckStatus());
 			sound.Restart(1);
