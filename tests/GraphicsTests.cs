@@ -59,13 +59,12 @@ namespace tests
 		{
 			int plain = this.font.StringWidth("ab", 0, -1);
 			Assert.Equal(plain + 7, this.font.StringWidth("a$x<7>b", 0, -1));
-			Assert.Equal(5, this.font.StringWidth("$w<5>ab", 0, -1));
+			Assert.Equal(plain, this.font.StringWidth("$w<5>ab", 0, -1));
 			Assert.Equal(plain, Image.CreateTextImage(this.ctx, 0, this.font, "$w<5>ab", "min").Width);
 			Assert.Equal(100, Image.CreateTextImage(this.ctx, 0, this.font, "ab$w<100>", "min").Width);
 
-			// A '>' before the begin marker leaves the marker in the text.
-			int raw = ((FontForPSM)this.font).PSFont.GetTextWidth("a>b$x<7>", 0, 8);
-			Assert.Equal(raw, this.font.StringWidth("a>b$x<7>", 0, -1));
+			// A '>' before the begin marker doesn't hide the marker.
+			Assert.Equal(this.font.StringWidth("a>b", 0, -1) + 7, this.font.StringWidth("a>b$x<7>", 0, -1));
 
 			Font.SetScriptString(Font.TScriptType.kOffsetX, "[x", "]]");
 			try

@@ -122,8 +122,11 @@ namespace audio
 		
 		public static void DisposeSound(Sound obj)
 		{
-			// Relies on resId from CreateSound; an unstored sound would clear slot 0.
-			Sounds[obj.resId] = null;
+			// Only the sound's own slot is cleared; an unstored sound leaves slot 0 to its sound.
+			if(Sounds[obj.resId] == obj)
+			{
+				Sounds[obj.resId] = null;
+			}
 			obj.Dispose();
 		}
 		

@@ -173,9 +173,9 @@ namespace iGraphics
 				for (int i = 0; i < kBeginTokn.Length; i++)
 				{
 					int b = text.IndexOf(kBeginTokn[i]);
-					// The end token is searched from the start of the text, so a '>' appearing
-					// before the begin token makes b < e fail and the marker is left in the text.
-					int e = text.IndexOf(kEndTokn[i]);
+					// The end token is searched from the end of the begin token, so a '>' appearing
+					// before the begin token doesn't hide the marker.
+					int e = (b < 0) ? -1 : text.IndexOf(kEndTokn[i], b + kBeginTokn[i].Length);
 					if (b >= 0 && e >= 0 && b < e)
 					{
 						sub = text.Substring(b + kBeginTokn[i].Length, (e - (b + kBeginTokn[i].Length)));

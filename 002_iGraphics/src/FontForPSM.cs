@@ -91,9 +91,8 @@ namespace iGraphics
 				length = s.Length - offset;
 			}
 			
-			// A fixed width from $w overrides the measured width outright. Here that differs from
-			// the text images, where w serves only as a minimum.
-			if (w > 0)
+			// A width from $w serves only as a minimum, as in the text images.
+			if (w > this.font.GetTextWidth(s, offset, length) + x)
 			{
 				return w;
 			}

@@ -32,7 +32,7 @@ namespace iGraphics
 			Sce.PlayStation.Core.Imaging.Image image = new Sce.PlayStation.Core.Imaging.Image(bytes);
 
 			// A failed decode is not rethrown; the raw bytes are written under Documents/ named by
-			// hash, and construction then continues using whatever size the image reports.
+			// hash, and an empty (0 x 0) image stands in for the undecoded one.
 			try
 			{
 				image.Decode();
@@ -46,6 +46,8 @@ namespace iGraphics
 				bw.Write(bytes);
 				bw.Close();
 				fs.Close();
+				image.Dispose();
+				image = new Sce.PlayStation.Core.Imaging.Image(ImageMode.Rgba, new ImageSize(0, 0), new ImageColor(0, 0, 0, 0));
 			}
 			
 			//横縦幅を設定。
