@@ -245,7 +245,7 @@ namespace audio
 		/// Ring buffer of queued Play/Stop commands drained by CheckStatus; inIndex == outIndex
 		/// means empty, so 128 unread commands wrap into looking empty.
 		/// </summary>
-		private int[] stack = new int[128];
+		private int[] queue = new int[128];
 		private int inIndex;
 		private int outIndex;
 		private double reTime;
@@ -283,7 +283,7 @@ namespace audio
 				sound = new Sce.PlayStation.Core.Audio.Sound(bytes);
 	            player = sound.CreatePlayer();
 				// Volume runs 0..127 in game units; 100 gives about 0.79.
-				player.Volume = (float)(attr.volume)/127.0f;				
+				player.Volume = attr.volume/127.0f;				
 			} 
 			else
 			{
@@ -331,8 +331,8 @@ namespace audio
 			// inside CheckStatus under the same lock.
 			lock(this)
 			{
-				stack[inIndex] = kPlaying;
-				inIndex = (inIndex + 1) % stack.Length;
+				queue[inIndex] = kPlaying;
+				inIndex = (inIndex + 1) % queue.Length;
 				playFlag = true;
 				pauseFlag = 0;
 				curentTime = 0;
@@ -345,8 +345,8 @@ namespace audio
 		{
 			lock(this)
 			{
-				stack[inIndex] = kStopped;
-				inIndex = (inIndex + 1) % stack.Length;
+				queue[inIndex] = kStopped;
+				inIndex = (inIndex + 1) % queue.Length;
 				playFlag = false;
 				pauseFlag = 0;
 			}
@@ -409,12 +409,12 @@ namespace audio
 			{
 				if(player!=null)
 				{
-					player.Volume = (float)value/127.0f;
+					player.Volume = value/127.0f;
 					se_vol = value;
 				}
 				else if(bgmPlayer!=null)
 				{
-					bgmPlayer.Volume = (float)value/127.0f;
+					bgmPlayer.Volume = value/127.0f;
 					bgm_vol = value;
 				} 
 
@@ -442,9 +442,9 @@ namespace audio
 			{
 				lock(this)
 				{
-				for(;inIndex != outIndex; outIndex = (outIndex + 1) % stack.Length)
+				for(;inIndex != outIndex; outIndex = (outIndex + 1) % queue.Length)
 				{
-					if(stack[outIndex]==kPlaying)
+					if(queue[outIndex]==kPlaying)
 					{
 						try {
 							
@@ -465,7 +465,7 @@ namespace audio
 								{
 									player.Loop = false;
 								}
-								player.Volume = (float)(se_vol)/127.0f;
+								player.Volume = se_vol/127.0f;
 								player.Play();
 								played = true;
 								res = kPlaying;
@@ -483,7 +483,7 @@ namespace audio
 									bgmPlayer.Loop = false;
 								}
 
-								bgmPlayer.Volume = (float)(bgm_vol)/127.0f;
+								bgmPlayer.Volume = bgm_vol/127.0f;
 								
 								bgmPlayer.Play();								
 								
@@ -493,7 +493,7 @@ namespace audio
 						} catch {	
 						}
 					}
-					else if(stack[outIndex]==kStopped)
+					else if(queue[outIndex]==kStopped)
 					{	
 						try {						
 							if(player!=null)
