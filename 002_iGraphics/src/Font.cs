@@ -42,8 +42,7 @@ namespace iGraphics
 		/// <returns>フォント。</returns>
 		public static Font CreateFont(int size)
 		{
-			Font font = new FontForPSM(size);
-			return font;
+			return new FontForPSM(size);
 		}
 		
 		/// <summary>

@@ -18,8 +18,7 @@ namespace iGraphics
 		{
 			// The factories always return the PSM subclass, so callers can cast to ImageForPSM for
 			// Texture and Fbo.
-			Image image = new ImageForPSM(ctx, id, bytes, hash);
-			return image;
+			return new ImageForPSM(ctx, id, bytes, hash);
 		}
 		
 		/// <summary>
@@ -32,8 +31,7 @@ namespace iGraphics
 		/// <returns>イメージ。</returns>
 		public static Image CreateImage(Context ctx, int id, int width, int height, int color, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, width, height, color, hash);
-			return image;
+			return new ImageForPSM(ctx, id, width, height, color, hash);
 		}
 
 		/// <summary>
@@ -45,8 +43,7 @@ namespace iGraphics
 		/// <returns>イメージ。</returns>
 		public static Image CreateCharImage(Context ctx, int id, Font font, char c, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, font, c, hash);
-			return image;
+			return new ImageForPSM(ctx, id, font, c, hash);
 		}
 
 		/// <summary>
@@ -58,8 +55,7 @@ namespace iGraphics
 		/// <returns>イメージ。</returns>
 		public static Image CreateTextImage(Context ctx, int id, Font font, string text, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, font, text, hash);
-			return image;
+			return new ImageForPSM(ctx, id, font, text, hash);
 		}
 		
 		/// <summary>
