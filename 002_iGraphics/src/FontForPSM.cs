@@ -92,13 +92,14 @@ namespace iGraphics
 			}
 			
 			// A width from $w serves only as a minimum, as in the text images.
-			if (w > this.font.GetTextWidth(s, offset, length) + x)
+			int width = this.font.GetTextWidth(s, offset, length) + x;
+			if (w > width)
 			{
 				return w;
 			}
 			else
 			{
-				return this.font.GetTextWidth(s, offset, length) + x;
+				return width;
 			}
 		}
 
